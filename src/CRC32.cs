@@ -42,9 +42,8 @@ namespace Belrovik.Sybedor.Communication
                 crc32_result = crc32_table[(crc32_result ^ b) & 0xFF] ^ (crc32_result >> 8);
             }
             crc32_result = crc32_result ^ 0xffffffff;
-            // X2 sets a minimum of two digits only, so leading zeros are dropped. A value of
-            // 0x00ABCDEF prints as "ABCDEF", not "00ABCDEF".
-            return string.Format("{0:X2}", crc32_result);
+            // Always eight hex digits: 0x00ABCDEF prints as "00ABCDEF".
+            return string.Format("{0:X8}", crc32_result);
         }
         /// <summary>
         /// selects the journal data from the command answer when the answer contains control and journal data

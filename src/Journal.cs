@@ -302,11 +302,10 @@ namespace Belrovik.Sybedor.Communication
                 
                 this.CurrentRecordID = line.Substring(0, 2);
                 
-                // JournalRecord is a class, so Find returns null for an unknown ID and
-                // record.RecordID then throws; the null check on RecordID only catches a mapped
-                // record with no ID.
+                // Find returns null for an ID that the map does not hold; such a line is skipped,
+                // and so is a mapped record with no ID.
                 JournalRecord record = JournalMap.Instance.Records.Find(FindRecordMap);
-                if (record.RecordID != null)
+                if (record != null && record.RecordID != null)
                 {
                     int startIndex = 0;
                     if (record.UseName)

@@ -111,6 +111,15 @@ namespace Belrovik.Sybedor.Communication
 
 		#region Constructors
 		/// <summary>
+		/// Code page 1250 (SybedorEncoding, CRC32) is there on .NET only once its provider is registered.
+		/// </summary>
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void RegisterCodePages()
+		{
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
+
+		/// <summary>
 		/// Constructor : Use Communic.cfg for calculating EcrType
 		/// </summary>
 		/// <param name="deviceID">Specifi device ID</param>
@@ -1026,6 +1035,8 @@ namespace Belrovik.Sybedor.Communication
 		internal string GetData(string commandID, string itemIndex, byte[] responseCommand)
 		{
 			string mask = ReplaceConstants(GetResponseMask(commandID));
+			// SerialNumber stands for SerialNumberLength bytes, as in CheckOnlineInitializeResponse.
+			mask = mask.Replace("SerialNumber", new string(',', SerialNumberLength - 1));
 			return GetData(commandID, itemIndex, responseCommand, mask);
 		}
 

@@ -1514,8 +1514,8 @@ namespace Belrovik.Sybedor.Communication
             bool endSignFound = true;
 
             // i stays -1 until the end sign is seen, so the loop keeps reading; once set, the loop
-            // runs through j = i + 2 inclusive after the increment.
-            for (; i < 0 || j <= i + 2; j++)
+            // runs through j = i + 3 inclusive after the increment.
+            for (; i < 0 || j <= i + 3; j++)
             {
                 buffer.Add((byte)Port.ReadByte());
 

@@ -1,0 +1,69 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Belrovik.Sybedor.Communication;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Belrovik.Sybedor.Communication.Tests
+{
+	/// <summary>
+	/// A virtual serial line (socat) with the stand-in register of stubs/ on its far end, in a
+	/// folder of its own; device 1 of Communic.cfg is pointed at the line.
+	/// </summary>
+	public sealed class StandIn : IDisposable
+	{
+		public static readonly string SettingsFile = Path.Combine(AppContext.BaseDirectory, "Communic.cfg");
+
+		private readonly Process socat;
+		private readonly Process register;
+
+		public string Folder { get; } = Directory.CreateTempSubdirectory("sybedor-").FullName;
+		public string Port => Path.Combine(Folder, "ecr");
+		public string TablesFile => Path.Combine(Folder, "tables.txt");
+
+		public StandIn(params string[] options)
+		{
+			string registerEnd = Path.Combine(Folder, "register");
+			socat = Process.Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={registerEnd}");
+			WaitFor(() => File.Exists(Port) && File.Exists(registerEnd));
+			var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder };
+			foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "SybedorRegister.dll"), "--port", registerEnd, "--tables", TablesFile }.Concat(options))
+				start.ArgumentList.Add(argument);
+			register = Process.Start(start);
+			// Ready once the register holds its end of the line open.
+			string terminal = new FileInfo(registerEnd).LinkTarget;
+			WaitFor(() => Directory.GetFiles($"/proc/{register.Id}/fd").Any(fd => new FileInfo(fd).LinkTarget == terminal));
+
+			var settings = new Configuration(SettingsFile);
+			settings.SetSetting("Devices/Device[@ID=\"1\"]/SerialPort/@Name", Port);
+			settings.SaveConfirguration();
+		}
+
+		public static void WaitFor(Func<bool> condition)
+		{
+			for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
+			Assert.True(condition());
+		}
+
+		/// <summary>Sets one value of the settings file that every provider reads.</summary>
+		public static void Set(string path, string value)
+		{
+			var settings = new Configuration(SettingsFile);
+			settings.SetSetting(path, value);
+			settings.SaveConfirguration();
+		}
+
+		public void Dispose()
+		{
+			foreach (Process process in new[] { register, socat })
+			{
+				try { process.Kill(); process.WaitForExit(); } catch (InvalidOperationException) { }
+			}
+			Directory.Delete(Folder, true);
+		}
+	}
+}
