@@ -25,8 +25,10 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public string Port => Path.Combine(Folder, "ecr");
 		public string TablesFile => Path.Combine(Folder, "tables.txt");
 
-		public StandIn(params string[] options)
+		/// <param name="tables">the register's tables file (table;index;data lines), or null</param>
+		public StandIn(string tables, params string[] options)
 		{
+			if (tables != null) File.WriteAllText(TablesFile, tables);
 			string registerEnd = Path.Combine(Folder, "register");
 			socat = Process.Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={registerEnd}");
 			WaitFor(() => File.Exists(Port) && File.Exists(registerEnd));
@@ -48,6 +50,8 @@ namespace Belrovik.Sybedor.Communication.Tests
 			for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
 			Assert.True(condition());
 		}
+
+		public SybedorProvider Provider() => new SybedorProvider("1");
 
 		/// <summary>Sets one value of the settings file that every provider reads.</summary>
 		public static void Set(string path, string value)
