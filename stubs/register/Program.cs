@@ -1,6 +1,6 @@
 // Stand-in for a Sybedor cash register and its archive reader (a device, not rebuilt here). It opens
-// its end of a virtual serial line and answers the library's requests by ../../../shared/protocol.md's
-// layout from its own state: tables in a plain text file (saved after every change), online mode,
+// its end of a virtual serial line and answers the library's requests in the frame layout of
+// src/CmdMap.xml from its own state: tables in a plain text file (saved after every change), online mode,
 // a logo upload, a journal and the reader's statements.
 //
 // SybedorRegister --port PATH [--serial 12345678] [--ecr 1] [--tables FILE] [--online]
