@@ -33,15 +33,7 @@ namespace Belrovik.Sybedor.Communication.Tests
 		{
 			using var register = new StandIn(null, "--journal", "journal.txt");
 			File.WriteAllBytes(Path.Combine(register.Folder, "journal.txt"), Cp1250.GetBytes(Journal));
-			SybedorProvider provider = register.Provider();
-			try
-			{
-				Assert.Equal(Journal, Download(provider));
-			}
-			finally
-			{
-				provider.Dispose();
-			}
+			Assert.Equal(Journal, register.Use(Download));
 		}
 
 		[Fact]
@@ -49,16 +41,14 @@ namespace Belrovik.Sybedor.Communication.Tests
 		{
 			using var register = new StandIn(null);
 			StandIn.Set("Communication/@InteractiveReadTimeout", "300");
-			SybedorProvider provider = register.Provider();
 			try
 			{
-				var error = Assert.Throws<ApplicationException>(() => provider.LoadJournal());
+				var error = Assert.Throws<ApplicationException>(() => register.Use(provider => provider.LoadJournal()));
 				Assert.Equal("99", CommandTests.Code(error));
 				Assert.Equal("Device is not ready to load journal.", error.Message);
 			}
 			finally
 			{
-				provider.Dispose();
 				StandIn.Set("Communication/@InteractiveReadTimeout", "5000");
 			}
 		}
@@ -68,17 +58,12 @@ namespace Belrovik.Sybedor.Communication.Tests
 		{
 			using var register = new StandIn(null, "--journal", "journal.txt");
 			File.WriteAllBytes(Path.Combine(register.Folder, "journal.txt"), Cp1250.GetBytes("Účtenka 001\r\nPivo světlé;25.00\r\n"));
-			SybedorProvider provider = register.Provider();
-			try
+			register.Use(provider =>
 			{
 				Assert.Equal("Účtenka 001", provider.LoadJournalCZ(1));
 				Assert.Equal("Pivo světlé;25.00", provider.LoadJournalCZ(2));
 				Assert.Equal("", provider.LoadJournalCZ(3));
-			}
-			finally
-			{
-				provider.Dispose();
-			}
+			});
 		}
 
 		[Fact]

@@ -13,8 +13,7 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public void OnlineReceiptIsSoldPaidAndReleased()
 		{
 			using var register = new StandIn(null, "--online");
-			SybedorProvider provider = register.Provider();
-			try
+			register.Use(provider =>
 			{
 				provider.Mode = CommunicationMode.Online;
 				provider.StartOnline();
@@ -35,11 +34,7 @@ namespace Belrovik.Sybedor.Communication.Tests
 
 				provider.Mode = CommunicationMode.Offline;
 				Assert.True(provider.WriteItem("Write1", 1, "Napoje"));
-			}
-			finally
-			{
-				provider.Dispose();
-			}
+			});
 		}
 
 		/// <summary>A BMP of the given size whose pixel data starts at byte 62, as its header says.</summary>
@@ -57,15 +52,10 @@ namespace Belrovik.Sybedor.Communication.Tests
 		{
 			using var register = new StandIn(null, "--logo", "logo.bin");
 			byte[] bitmap = Bitmap(62 + 128);
-			SybedorProvider provider = register.Provider();
-			try
+			register.Use(provider =>
 			{
 				provider.LoadLogo(bitmap);
-			}
-			finally
-			{
-				provider.Dispose();
-			}
+			});
 			string logo = Path.Combine(register.Folder, "logo.bin");
 			StandIn.WaitFor(() => File.Exists(logo) && new FileInfo(logo).Length == 2048);
 			Assert.Equal(bitmap.Skip(62).Concat(new byte[2048 - 128]), File.ReadAllBytes(logo));
@@ -76,15 +66,10 @@ namespace Belrovik.Sybedor.Communication.Tests
 		{
 			using var register = new StandIn(null);
 			byte[] bitmap = Bitmap(3134);
-			SybedorProvider provider = register.Provider();
-			try
+			register.Use(provider =>
 			{
 				Assert.True(provider.LoadLogoN(bitmap));
-			}
-			finally
-			{
-				provider.Dispose();
-			}
+			});
 			string[] rows = File.ReadAllLines(register.TablesFile).Where(l => l.StartsWith("L;")).ToArray();
 			Assert.Equal(64, rows.Length);
 			Assert.Contains("L;1;" + Convert.ToHexString(bitmap, 3134 - 48, 48), rows);
@@ -96,15 +81,10 @@ namespace Belrovik.Sybedor.Communication.Tests
 		{
 			// No register answers device 1 here: anything sent would end in code 40.
 			using var register = new StandIn(null, "--ecr", "5");
-			SybedorProvider provider = register.Provider();
-			try
+			register.Use(provider =>
 			{
 				Assert.Equal("99", CommandTests.Code(Assert.Throws<ApplicationException>(() => provider.LoadLogoN(Bitmap(3000)))));
-			}
-			finally
-			{
-				provider.Dispose();
-			}
+			});
 		}
 	}
 }

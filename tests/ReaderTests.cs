@@ -31,30 +31,25 @@ namespace Belrovik.Sybedor.Communication.Tests
 		private static int Read(StandIn register, int number, DateTime date, string file, bool cancel = false)
 		{
 			var worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
-			SybedorProvider provider = register.Provider();
 			int progress = 0;
 			Exception error = null;
 			var done = new ManualResetEventSlim();
 			worker.ProgressChanged += (sender, e) => Interlocked.Add(ref progress, e.ProgressPercentage);
-			worker.DoWork += (sender, e) =>
-			{
-				if (cancel) worker.CancelAsync();
-				provider.SybedorReaderRead(number, date, file, worker);
-			};
 			worker.RunWorkerCompleted += (sender, e) =>
 			{
 				error = e.Error;
 				done.Set();
 			};
-			try
+			register.Use(provider =>
 			{
+				worker.DoWork += (sender, e) =>
+				{
+					if (cancel) worker.CancelAsync();
+					provider.SybedorReaderRead(number, date, file, worker);
+				};
 				worker.RunWorkerAsync();
 				Assert.True(done.Wait(30000));
-			}
-			finally
-			{
-				provider.Dispose();
-			}
+			});
 			Assert.Null(error);
 			return progress;
 		}
@@ -94,15 +89,10 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public void InfoTellsWhatTheReaderHolds()
 		{
 			using StandIn register = Register();
-			SybedorProvider provider = register.Provider();
-			try
+			register.Use(provider =>
 			{
 				Assert.Equal("Statements 12, numbers 1 to 12, 2026-03-01 to 2026-03-12", provider.SybedorReaderInfo());
-			}
-			finally
-			{
-				provider.Dispose();
-			}
+			});
 		}
 	}
 }

@@ -12,39 +12,27 @@ namespace Belrovik.Sybedor.Communication.Tests
 	{
 		private const string Plu = "Pivo;12.5;A;5;Pivo svetle 0,5;3;9";
 
-		private static T Use<T>(SybedorProvider provider, Func<SybedorProvider, T> job)
-		{
-			try
-			{
-				return job(provider);
-			}
-			finally
-			{
-				provider.Dispose();
-			}
-		}
-
 		[Fact]
 		public void DeviceSerialNumberComesFromTheRegister()
 		{
 			using var register = new StandIn(null, "--serial", "87654321");
-			Assert.Equal("87654321", Use(register.Provider(), p => p.DeviceSerialNumber));
+			Assert.Equal("87654321", register.Use(p => p.DeviceSerialNumber));
 		}
 
 		[Fact]
 		public void TestDeviceFindsTheRegisterOnAGivenPort()
 		{
 			using var register = new StandIn(null);
-			Assert.True(Use(new SybedorProvider("1", "1", register.Port, 9600), p => p.TestDevice()));
-			Assert.False(Use(new SybedorProvider("2", "1", register.Port, 9600), p => p.TestDevice()));
+			Assert.True(StandIn.Use(new SybedorProvider("1", "1", register.Port, 9600), p => p.TestDevice()));
+			Assert.False(StandIn.Use(new SybedorProvider("2", "1", register.Port, 9600), p => p.TestDevice()));
 		}
 
 		[Fact]
 		public void WrittenItemIsReadBackAsNormalised()
 		{
 			using var register = new StandIn(null);
-			Assert.True(Use(register.Provider(), p => p.WriteItem("Write0", 12, Plu)));
-			Assert.Equal("Pivo;12.50;A;5;Pivo svetl;0", Use(register.Provider(), p => p.ReadItemData("Read0", 12)));
+			Assert.True(register.Use(p => p.WriteItem("Write0", 12, Plu)));
+			Assert.Equal("Pivo;12.50;A;5;Pivo svetl;0", register.Use(p => p.ReadItemData("Read0", 12)));
 			Assert.Equal("0;12;Pivo;12.50;A;5;Pivo svetl;0", File.ReadAllText(register.TablesFile).Trim());
 		}
 
@@ -52,7 +40,7 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public void MissingItemEndsWithTheEndCode()
 		{
 			using var register = new StandIn(null);
-			var error = Assert.Throws<ApplicationException>(() => Use(register.Provider(), p => p.ReadItemData("Read0", 3)));
+			var error = Assert.Throws<ApplicationException>(() => register.Use(p => p.ReadItemData("Read0", 3)));
 			Assert.Equal("EndCode", error.Data["Cause"]);
 		}
 
@@ -60,7 +48,7 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public void ItemOutOfTheTableIsRefused()
 		{
 			using var register = new StandIn(null);
-			Assert.False(Use(register.Provider(), p => p.WriteItem("Write0", 1000, Plu)));
+			Assert.False(register.Use(p => p.WriteItem("Write0", 1000, Plu)));
 		}
 
 		[Fact]
@@ -68,7 +56,7 @@ namespace Belrovik.Sybedor.Communication.Tests
 		{
 			// No register answers device 1 here: anything sent would end in code 40.
 			using var register = new StandIn(null, "--ecr", "5");
-			var error = Assert.Throws<ApplicationException>(() => Use(register.Provider(), p => p.WriteItem("Write0", 1, "Pivo;12.5;X;5;Pivo;0;0")));
+			var error = Assert.Throws<ApplicationException>(() => register.Use(p => p.WriteItem("Write0", 1, "Pivo;12.5;X;5;Pivo;0;0")));
 			Assert.Equal("29", CommandTests.Code(error));
 		}
 
@@ -76,8 +64,8 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public void DeleteItemRemovesAnExistingItem()
 		{
 			using var register = new StandIn("0;4;Rum;99.00;B;2;Rum;0\n");
-			Assert.True(Use(register.Provider(), p => p.DeleteItem("Delete0", 4)));
-			Assert.False(Use(register.Provider(), p => p.DeleteItem("Delete0", 4)));
+			Assert.True(register.Use(p => p.DeleteItem("Delete0", 4)));
+			Assert.False(register.Use(p => p.DeleteItem("Delete0", 4)));
 			Assert.Equal("", File.ReadAllText(register.TablesFile).Trim());
 		}
 
@@ -85,10 +73,10 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public void PluReportGivesTheIndexTheRegisterReports()
 		{
 			using var register = new StandIn("0;1;Pivo;12.50;A;5;Pivo;0\n0;3;Rum;99.00;B;2;Rum;0\n0;12;Cola;25.00;A;1;Cola;0\nS;1;3.000;37.50\nS;12;1.000;25.00\n");
-			Assert.Equal("1;Pivo;3.000;37.50", Use(register.Provider(), p => p.TReadItem("PluReport", 1)).CsvRow);
-			Assert.Equal("3;", Use(register.Provider(), p => p.TReadItem("PluReport", 2)).CsvRow);
-			Assert.Equal("12;Cola;1.000;25.00", Use(register.Provider(), p => p.TReadItem("PluReport", 4)).CsvRow);
-			Assert.Equal("0;", Use(register.Provider(), p => p.TReadItem("PluReport", 13)).CsvRow);
+			Assert.Equal("1;Pivo;3.000;37.50", register.Use(p => p.TReadItem("PluReport", 1)).CsvRow);
+			Assert.Equal("3;", register.Use(p => p.TReadItem("PluReport", 2)).CsvRow);
+			Assert.Equal("12;Cola;1.000;25.00", register.Use(p => p.TReadItem("PluReport", 4)).CsvRow);
+			Assert.Equal("0;", register.Use(p => p.TReadItem("PluReport", 13)).CsvRow);
 		}
 
 		[Fact]
@@ -100,7 +88,7 @@ namespace Belrovik.Sybedor.Communication.Tests
 			StandIn.Set("Logging/@Enabled", "true");
 			try
 			{
-				var error = Assert.Throws<ApplicationException>(() => Use(register.Provider(), p => p.ReadItemData("Read0", 1)));
+				var error = Assert.Throws<ApplicationException>(() => register.Use(p => p.ReadItemData("Read0", 1)));
 				Assert.Equal("40", CommandTests.Code(error));
 			}
 			finally

@@ -51,7 +51,25 @@ namespace Belrovik.Sybedor.Communication.Tests
 			Assert.True(condition());
 		}
 
-		public SybedorProvider Provider() => new SybedorProvider("1");
+		/// <summary>
+		/// Runs a job on a provider, disposed afterwards: it holds the port exclusively.
+		/// </summary>
+		public static T Use<T>(SybedorProvider provider, Func<SybedorProvider, T> job)
+		{
+			try
+			{
+				return job(provider);
+			}
+			finally
+			{
+				provider.Dispose();
+			}
+		}
+
+		/// <summary>Runs a job on a provider for device 1, which Communic.cfg points at this line.</summary>
+		public T Use<T>(Func<SybedorProvider, T> job) => Use(new SybedorProvider("1"), job);
+
+		public void Use(Action<SybedorProvider> job) => Use(provider => { job(provider); return 0; });
 
 		/// <summary>Sets one value of the settings file that every provider reads.</summary>
 		public static void Set(string path, string value)
