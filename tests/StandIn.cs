@@ -40,9 +40,7 @@ namespace Belrovik.Sybedor.Communication.Tests
 			string terminal = new FileInfo(registerEnd).LinkTarget;
 			WaitFor(() => Directory.GetFiles($"/proc/{register.Id}/fd").Any(fd => new FileInfo(fd).LinkTarget == terminal));
 
-			var settings = new Configuration(SettingsFile);
-			settings.SetSetting("Devices/Device[@ID=\"1\"]/SerialPort/@Name", Port);
-			settings.SaveConfirguration();
+			Set("Devices/Device[@ID=\"1\"]/SerialPort/@Name", Port);
 		}
 
 		public static void WaitFor(Func<bool> condition)
