@@ -106,9 +106,9 @@ namespace Belrovik.Sybedor.Communication
                     }
                 }
             }
-            // A copy of the result is written to CRC_test.txt in the current working directory on
-            // every call, replacing any earlier copy.
-            File.WriteAllText("CRC_test.txt", newRawData, Encoding.GetEncoding(1250));
+            // A copy of the result is written to CRC_test.txt in the temporary folder on every call,
+            // replacing any earlier copy.
+            File.WriteAllText(Path.Combine(Path.GetTempPath(), "CRC_test.txt"), newRawData, Encoding.GetEncoding(1250));
             return newRawData;
         }
         /// <summary>

@@ -318,12 +318,13 @@ namespace Belrovik.Sybedor.Communication
 
         /// <summary>
         /// Returns the 1-based position among element siblings: the number of preceding element
-        /// siblings plus one. For the third child this gives 2 + 1 = 3. It goes through GetCount,
-        /// so the device file is used first when it has matches.
+        /// siblings plus one. For the third child this gives 2 + 1 = 3. The siblings are counted in
+        /// the device file when it holds the element, even when there are none, else in the
+        /// general file.
         /// </summary>
         public int GetPosition(string path)
         {
-            return this.GetCount(path + "/preceding-sibling::*") + 1;
+            return this.GetCount(path + "/preceding-sibling::*", this.GetCount(path, true) > 0) + 1;
         }
         /// <summary>
         /// True when the path matches at least one node in the device file or, failing that, in the

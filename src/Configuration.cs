@@ -49,12 +49,12 @@ namespace Belrovik.Sybedor.Communication
                 this.SaveConfirguration();
                 this.Reload();
             }
-            // The BatchActions element is created only when LoadCommands is missing or empty. If
-            // an element exists with an empty attribute, a second BatchActions is appended.
+            // The defaults are set only when LoadCommands is missing or empty. An existing
+            // BatchActions element gets them in place, so there is never a second one.
             if (String.IsNullOrEmpty(GetSetting("BatchActions/@LoadCommands", true)))
             {
                 XmlNodeList Settings = ConfigurationXml.SelectNodes("Settings");
-                XmlNode BatchActions = ConfigurationXml.CreateElement("BatchActions");
+                XmlNode BatchActions = ConfigurationXml.SelectSingleNode("Settings/BatchActions") ?? ConfigurationXml.CreateElement("BatchActions");
                 XmlAttribute LoadCommands = ConfigurationXml.CreateAttribute("LoadCommands");
                 LoadCommands.Value = "Read0,Read1,Read2,Read4,Read5,Read6,Read15";
                 XmlAttribute UpdateCommands = ConfigurationXml.CreateAttribute("UpdateCommands");

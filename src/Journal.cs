@@ -66,7 +66,7 @@ namespace Belrovik.Sybedor.Communication
             // executable's directory.
             string fileName = Process.GetCurrentProcess().MainModule.FileName.Replace(Process.GetCurrentProcess().MainModule.ModuleName, "JournalMap.xml");
             XmlSerializer serializer = new XmlSerializer(typeof(JournalMap));
-            StreamReader reader = new StreamReader(fileName);
+            using StreamReader reader = new StreamReader(fileName);
             JournalMap test = (JournalMap)serializer.Deserialize(reader);
             reader.Close();
             return test;

@@ -181,7 +181,7 @@ namespace Belrovik.Sybedor.Communication
             {
                 throw SybedorException.Throw("Writing to serial port failed.", ex, "06");
             }
-            catch (System.ServiceProcess.TimeoutException ex)
+            catch (TimeoutException ex)
             {
                 throw SybedorException.Throw("Writing to serial port failed.", ex, "06");
             }
@@ -197,7 +197,7 @@ namespace Belrovik.Sybedor.Communication
             {
                 Port.Write(inputValue);
             }
-            catch (System.ServiceProcess.TimeoutException ex)
+            catch (TimeoutException ex)
             {
                 throw SybedorException.Throw("Writing to serial port failed.", ex, "06");
             }
@@ -217,7 +217,7 @@ namespace Belrovik.Sybedor.Communication
             {
                 Port.WriteLine(inputValue);
             }
-            catch (System.ServiceProcess.TimeoutException ex)
+            catch (TimeoutException ex)
             {
                 throw SybedorException.Throw("Writing to serial port failed.", ex, "06");
             }

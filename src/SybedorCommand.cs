@@ -854,7 +854,7 @@ namespace Belrovik.Sybedor.Communication
 			{
 				// IndexInRepsonse is the attribute name as spelled in CmdMap.xml.
 				DoneIndex = Config.GetInt("Mapping/Constants/Constant[@ID=\"Done\"]/@IndexInRepsonse");
-				EndIndex = Config.GetInt("Mapping/Constants/Constant[@ID=\"Done\"]/@IndexInRepsonse");
+				EndIndex = Config.GetInt("Mapping/Constants/Constant[@ID=\"End\"]/@IndexInRepsonse");
 			}
 			catch (ApplicationException error)
 			{

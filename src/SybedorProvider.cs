@@ -1281,7 +1281,7 @@ namespace Belrovik.Sybedor.Communication
         {
             if (!Port.IsOpened)
             {
-                OpenPort();
+                Port.Open();
             }
 
             Start(true);

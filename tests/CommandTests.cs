@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using Belrovik.Sybedor.Communication;
 using Xunit;
@@ -29,6 +30,31 @@ namespace Belrovik.Sybedor.Communication.Tests
 			Assert.False(command.CommandEnabled("Write7"));
 			Assert.True(command.CommandEnabled("Write0"));
 			Assert.False(command.CommandEnabled("Write99"));
+		}
+
+		[Fact]
+		public void DeviceTypeFileGivesItsOwnIndexesAndPositions()
+		{
+			// Device type 7 is made here: its End sign stands at its own index, and its PLU report
+			// reply begins with Total, which is the third field in CmdMap.xml.
+			string map = Path.Combine(AppContext.BaseDirectory, "CmdMap7.xml");
+			File.WriteAllText(map, "<Mapping><Constants><Constant ID=\"End\" Value=\"45\" IndexInRepsonse=\"3\" /></Constants><Commands>" +
+				"<Command ID=\"PluReport\"><Response><DataMask><DataField ID=\"Total\" /></DataMask></Response></Command></Commands></Mapping>");
+			var settings = new Configuration(StandIn.SettingsFile);
+			settings.CloneConfigNode("Settings/DeviceTypes/DeviceType[@ID=\"1\"]", "7");
+			settings.SaveConfirguration();
+			try
+			{
+				var type7 = new SybedorCommand("1", "7");
+				Assert.Equal((2, 3), (type7.DoneSignIndex, type7.EndSignIndex));
+				Assert.Equal(0, type7.GetDataPosition("PluReport", "Total"));
+			}
+			finally
+			{
+				settings.RemoveConfigNode("Settings/DeviceTypes/DeviceType[@ID=\"7\"]");
+				settings.SaveConfirguration();
+				File.Delete(map);
+			}
 		}
 
 		[Fact]

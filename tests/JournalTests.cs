@@ -120,7 +120,17 @@ namespace Belrovik.Sybedor.Communication.Tests
 			var command = new SybedorCommand("1");
 			string archive = Path.Combine(folder, "archiv");
 			File.WriteAllText(Path.Combine(folder, "journal.1"), FirstJournal);
-			new JournalSynchronization().Synchronize(folder, command);
+			// The working directory need not be writable.
+			string workingDirectory = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = "/proc";
+			try
+			{
+				new JournalSynchronization().Synchronize(folder, command);
+			}
+			finally
+			{
+				Environment.CurrentDirectory = workingDirectory;
+			}
 
 			Assert.True(File.Exists(Path.Combine(folder, "journal.1.ela")));
 			Assert.Equal(new[] { "ABC123_0002.ela", "ABC123_0003.ela", "_0004.elp" }, Directory.GetFiles(archive).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));

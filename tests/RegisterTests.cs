@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -28,6 +29,29 @@ namespace Belrovik.Sybedor.Communication.Tests
 		}
 
 		[Fact]
+		public void WriteThatTheLineHoldsPastItsTimeoutFailsWithCode06()
+		{
+			// Nothing reads the far end of this line, so the write waits once its buffers are full.
+			string folder = Directory.CreateTempSubdirectory("sybedor-").FullName;
+			string port = Path.Combine(folder, "ecr");
+			using Process socat = Process.Start("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={Path.Combine(folder, "far")}");
+			try
+			{
+				StandIn.WaitFor(() => File.Exists(port));
+				var line = new SerialPortProvider { PortName = port, WriteTimeout = 500 };
+				line.Open();
+				Assert.Equal("06", CommandTests.Code(Assert.Throws<ApplicationException>(() => line.Write(new byte[1 << 20]))));
+				line.Close();
+			}
+			finally
+			{
+				socat.Kill();
+				socat.WaitForExit();
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
 		public void WrittenItemIsReadBackAsNormalised()
 		{
 			using var register = new StandIn(null);
@@ -39,9 +63,14 @@ namespace Belrovik.Sybedor.Communication.Tests
 		[Fact]
 		public void MissingItemEndsWithTheEndCode()
 		{
-			using var register = new StandIn(null);
-			var error = Assert.Throws<ApplicationException>(() => register.Use(p => p.ReadItemData("Read0", 3)));
-			Assert.Equal("EndCode", error.Data["Cause"]);
+			using var register = new StandIn("0;4;Rum;99.00;B;2;Rum;0\n");
+			Assert.Equal("Rum;99.00;B;2;Rum;0", StandIn.Use(new SybedorProvider("1", "1", register.Port, 9600), provider =>
+			{
+				var error = Assert.Throws<ApplicationException>(() => provider.ReadItemData("Read0", 3));
+				Assert.Equal("EndCode", error.Data["Cause"]);
+				// The error closed the port; the next job opens the given port again.
+				return provider.ReadItemData("Read0", 4);
+			}));
 		}
 
 		[Fact]
