@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -32,23 +31,11 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public void WriteThatTheLineHoldsPastItsTimeoutFailsWithCode06()
 		{
 			// Nothing reads the far end of this line, so the write waits once its buffers are full.
-			string folder = Directory.CreateTempSubdirectory("sybedor-").FullName;
-			string port = Path.Combine(folder, "ecr");
-			using Process socat = Process.Start("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={Path.Combine(folder, "far")}");
-			try
-			{
-				StandIn.WaitFor(() => File.Exists(port));
-				var line = new SerialPortProvider { PortName = port, WriteTimeout = 500 };
-				line.Open();
-				Assert.Equal("06", CommandTests.Code(Assert.Throws<ApplicationException>(() => line.Write(new byte[1 << 20]))));
-				line.Close();
-			}
-			finally
-			{
-				socat.Kill();
-				socat.WaitForExit();
-				Directory.Delete(folder, true);
-			}
+			using var line = new StandIn();
+			var port = new SerialPortProvider { PortName = line.Port, WriteTimeout = 500 };
+			port.Open();
+			Assert.Equal("06", CommandTests.Code(Assert.Throws<ApplicationException>(() => port.Write(new byte[1 << 20]))));
+			port.Close();
 		}
 
 		[Fact]

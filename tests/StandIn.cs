@@ -24,20 +24,25 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public string Folder { get; } = Directory.CreateTempSubdirectory("sybedor-").FullName;
 		public string Port => Path.Combine(Folder, "ecr");
 		public string TablesFile => Path.Combine(Folder, "tables.txt");
+		private string RegisterEnd => Path.Combine(Folder, "register");
+
+		/// <summary>The line alone: nothing reads its far end.</summary>
+		public StandIn()
+		{
+			socat = Process.Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={RegisterEnd}");
+			WaitFor(() => File.Exists(Port) && File.Exists(RegisterEnd));
+		}
 
 		/// <param name="tables">the register's tables file (table;index;data lines), or null</param>
-		public StandIn(string tables, params string[] options)
+		public StandIn(string tables, params string[] options) : this()
 		{
 			if (tables != null) File.WriteAllText(TablesFile, tables);
-			string registerEnd = Path.Combine(Folder, "register");
-			socat = Process.Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={registerEnd}");
-			WaitFor(() => File.Exists(Port) && File.Exists(registerEnd));
 			var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder };
-			foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "SybedorRegister.dll"), "--port", registerEnd, "--tables", TablesFile }.Concat(options))
+			foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "SybedorRegister.dll"), "--port", RegisterEnd, "--tables", TablesFile }.Concat(options))
 				start.ArgumentList.Add(argument);
 			register = Process.Start(start);
 			// Ready once the register holds its end of the line open.
-			string terminal = new FileInfo(registerEnd).LinkTarget;
+			string terminal = new FileInfo(RegisterEnd).LinkTarget;
 			WaitFor(() => Directory.GetFiles($"/proc/{register.Id}/fd").Any(fd => new FileInfo(fd).LinkTarget == terminal));
 
 			Set("Devices/Device[@ID=\"1\"]/SerialPort/@Name", Port);
@@ -79,7 +84,7 @@ namespace Belrovik.Sybedor.Communication.Tests
 
 		public void Dispose()
 		{
-			foreach (Process process in new[] { register, socat })
+			foreach (Process process in new[] { register, socat }.Where(process => process != null))
 			{
 				try { process.Kill(); process.WaitForExit(); } catch (InvalidOperationException) { }
 			}
