@@ -67,9 +67,7 @@ namespace Belrovik.Sybedor.Communication
             string fileName = Process.GetCurrentProcess().MainModule.FileName.Replace(Process.GetCurrentProcess().MainModule.ModuleName, "JournalMap.xml");
             XmlSerializer serializer = new XmlSerializer(typeof(JournalMap));
             using StreamReader reader = new StreamReader(fileName);
-            JournalMap test = (JournalMap)serializer.Deserialize(reader);
-            reader.Close();
-            return test;
+            return (JournalMap)serializer.Deserialize(reader);
         }
 
         /// <summary>
@@ -294,10 +292,10 @@ namespace Belrovik.Sybedor.Communication
             int offset = config.GetInt("Mapping/Offset/@Value");
             // Empty lines are dropped; a line shorter than two characters throws on the ID read
             // below.
-            string[] arrByte = data.Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = data.Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
             string result = "";
             
-            foreach (string line in arrByte)
+            foreach (string line in lines)
             {
                 
                 this.CurrentRecordID = line.Substring(0, 2);
@@ -330,34 +328,34 @@ namespace Belrovik.Sybedor.Communication
                             val = line.Substring(startIndex, GetRawLength(field.Length));
                             if (field.Type == JournalFieldType.Decimal32 || field.Type == JournalFieldType.Decimal16)
                             {
-                                int val2 = 0;
+                                int number = 0;
 
                                 if(field.Type == JournalFieldType.Decimal32)
-                                    val2 = Int32.Parse(val, System.Globalization.NumberStyles.HexNumber);
+                                    number = Int32.Parse(val, System.Globalization.NumberStyles.HexNumber);
                                 else
-                                    val2 = Int16.Parse(val, System.Globalization.NumberStyles.HexNumber);
+                                    number = Int16.Parse(val, System.Globalization.NumberStyles.HexNumber);
 
 
                                 // Scales by the decimal places, e.g. 0x04D2 = 1234 with 2 places
                                 // gives 12.34.
-                                decimal val3 = ((decimal)val2) * ((decimal)Math.Pow(10, -field.DecimalPlaces));
+                                decimal scaledNumber = number * ((decimal)Math.Pow(10, -field.DecimalPlaces));
                                 // Forces '.' as the decimal mark whatever the current culture
                                 // prints.
-                                val = val3.ToString().Replace(",", ".");
+                                val = scaledNumber.ToString().Replace(",", ".");
                             }
                         }
                         else if (field.Type == JournalFieldType.ASCII)
                         {
-                            string val2 = line.Substring(startIndex, GetRawLength(field.Length)); 
-                            for(int i = 0; i < val2.Length; i+=2){
-                                string val3 = val2.Substring(i, 2);
-                                byte charByte = Byte.Parse(val3, System.Globalization.NumberStyles.HexNumber);
+                            string hexText = line.Substring(startIndex, GetRawLength(field.Length)); 
+                            for(int i = 0; i < hexText.Length; i+=2){
+                                string hexByte = hexText.Substring(i, 2);
+                                byte charByte = Byte.Parse(hexByte, System.Globalization.NumberStyles.HexNumber);
                                 
                                 // Control bytes are shown as "[hh]", except 0 which is dropped as
                                 // padding.
                                 if (charByte < 32){
                                     if(charByte != 0)
-                                        val += "[" + val3 + "]";
+                                        val += "[" + hexByte + "]";
                                 }
                                 else
                                 {
@@ -708,18 +706,18 @@ namespace Belrovik.Sybedor.Communication
             textData = new List<string>();
             // Lines before the first "<<<BONBEGIN>>>" are structured data; everything from it on
             // is text.
-            bool structPartDone = true;
+            bool inStructPart = true;
 
             foreach (string line in File.ReadAllLines(journalFile, command.SybedorEncoding))
             {
-                if (structPartDone && !line.StartsWith("<<<BONBEGIN>>>"))               
+                if (inStructPart && !line.StartsWith("<<<BONBEGIN>>>"))               
                     structData.Add(line);
                
                 else
                 {
                     textData.Add(line);
-                    if (structPartDone)
-                        structPartDone = false;
+                    if (inStructPart)
+                        inStructPart = false;
                 }
             }
         }
