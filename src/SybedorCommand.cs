@@ -89,7 +89,7 @@ namespace Belrovik.Sybedor.Communication
 		/// </summary>
 		private int lastSuccessedCommandIndex;
 		/// <summary>
-		/// A 1-based position from Config.GetPosition. It is used as intemRes[position - 1].
+		/// A 1-based position from Config.GetPosition. It is used as responseFields[position - 1].
 		/// </summary>
 		private int LastSuccessedCommandIndexPosition;
 		#endregion
@@ -98,7 +98,7 @@ namespace Belrovik.Sybedor.Communication
 		/// <summary>
 		/// Remember some commands result common commands
 		/// </summary>
-		private Hashtable CommandCash = new Hashtable();
+		private Hashtable CommandCache = new Hashtable();
 		#endregion
 
 		/// <summary>
@@ -318,7 +318,7 @@ namespace Belrovik.Sybedor.Communication
 		/// </summary>
 		internal byte[] PreInitialize
 		{
-			// Built on every access. The true flag only returns a stored array if CommandCash
+			// Built on every access. The true flag only returns a stored array if CommandCache
 			// already holds this ID.
 			get { return ParseCommand("PreInitialize", true); }
 		}
@@ -502,13 +502,12 @@ namespace Belrovik.Sybedor.Communication
 			finalInput[input.Length - 1] = 0;
 			finalInput[input.Length] = 0;
 
-			byte[] result = null;
 			byte[] crc = new byte[2];
 
 			crc[0] = 0;
 			crc[1] = 0;
 
-			bool temp;
+			bool highBitSet;
 
 			// A bitwise 16-bit shift register. crc[1] is the high byte and crc[0] the low byte.
 			// Each input bit enters at the bottom, most significant bit first.
@@ -518,7 +517,7 @@ namespace Belrovik.Sybedor.Communication
 				{
 					// The bit that falls out of the top of the register decides whether the
 					// feedback value is XORed in after the shift.
-					temp = ((crc[1] & 128) > 0);
+					highBitSet = ((crc[1] & 128) > 0);
 
 					crc[1] = (byte)(crc[1] << 1);
 					if ((crc[0] & 128) > 0)
@@ -536,7 +535,7 @@ namespace Belrovik.Sybedor.Communication
 
 					// The feedback XOR sets 0x80 in the high byte and 0x01 in the low byte, which
 					// is 0x8001 on the 16-bit register.
-					if (temp == true)
+					if (highBitSet == true)
 					{
 						crc[1] = (byte)(crc[1] ^ 128);
 						crc[0] = (byte)(crc[0] ^ 1);
@@ -547,9 +546,7 @@ namespace Belrovik.Sybedor.Communication
 			// Revert before return
 			Array.Reverse(crc);
 
-			result = crc;
-
-			return result;
+			return crc;
 		}
 
 		/// <summary>
@@ -563,8 +560,7 @@ namespace Belrovik.Sybedor.Communication
 			byte[] filteredInput = new byte[input.Length - 1];
 			Array.Copy(input, 0, filteredInput, 0, input.Length - 1);
 
-			byte temp = CountBCC(filteredInput);
-			return input[input.Length - 1] == temp;
+			return input[input.Length - 1] == CountBCC(filteredInput);
 		}
 
 		/// <summary>
@@ -650,12 +646,12 @@ namespace Belrovik.Sybedor.Communication
 		/// Parse command - create array from command mask
 		/// </summary>
 		/// <param name="commandID">Command ID</param>
-		/// <param name="cash">Return data from cash if on true</param>
+		/// <param name="cache">Return data from cache if on true</param>
 		/// <param name="pairs">Command mapping pairs</param>
 		/// <returns>Command byte array</returns>
-		private byte[] ParseCommand(string commandID, bool cash, params MappingPair[] pairs)
+		private byte[] ParseCommand(string commandID, bool cache, params MappingPair[] pairs)
 		{
-			return ParseCommand(commandID, string.Empty, cash, pairs);
+			return ParseCommand(commandID, string.Empty, cache, pairs);
 		}
 
 		/// <summary>
@@ -663,15 +659,15 @@ namespace Belrovik.Sybedor.Communication
 		/// </summary>
 		/// <param name="commandID">Command ID</param>
 		/// <param name="rawData">Raw data for sending</param>
-		/// <param name="cash">Return data from cash if on true</param>
+		/// <param name="cache">Return data from cache if on true</param>
 		/// <param name="pairs">Command mapping pairs</param>
 		/// <returns>Command byte array</returns>
-		private byte[] ParseCommand(string commandID, string rawData, bool cash, params MappingPair[] pairs)
+		private byte[] ParseCommand(string commandID, string rawData, bool cache, params MappingPair[] pairs)
 		{
 			// Only reads the cache. Returning a stored array skips all mask parsing below.
-			if (cash && CommandCash.ContainsKey(commandID))
+			if (cache && CommandCache.ContainsKey(commandID))
 			{
-				return (byte[])CommandCash[commandID];// Return object as byte[]
+				return (byte[])CommandCache[commandID];// Return object as byte[]
 			}
 
 			List<byte> result = new List<byte>();
@@ -927,16 +923,16 @@ namespace Belrovik.Sybedor.Communication
 				if (CheckOnlineCRC(responseCommand))
 				{
 					// Fields are split on the Delimiter byte taken as an ASCII char.
-					string[] intemRes = data.Split(Encoding.ASCII.GetChars(new byte[] { Delimiter }));
-					string strTemp = intemRes[LastSuccessedCommandIndexPosition - 1];
+					string[] responseFields = data.Split(Encoding.ASCII.GetChars(new byte[] { Delimiter }));
+					string indexText = responseFields[LastSuccessedCommandIndexPosition - 1];
 					// An empty index field counts as 0.
-					if (strTemp.Length == 0) strTemp = "0";
-					int temp = Convert.ToInt32(strTemp);
+					if (indexText.Length == 0) indexText = "0";
+					int successedIndex = Convert.ToInt32(indexText);
 					// The flag is true only when the device reports a different index than last
 					// time. The same index twice in a row clears it.
-					if (temp != lastSuccessedCommandIndex)
+					if (successedIndex != lastSuccessedCommandIndex)
 					{
-						lastSuccessedCommandIndex = temp;
+						lastSuccessedCommandIndex = successedIndex;
 						onlineCommandSuccessed = true;
 					}
 					else
@@ -996,7 +992,7 @@ namespace Belrovik.Sybedor.Communication
 
 			// The start is shifted back one character when the response lacks a leading 0x06 byte,
 			// since the mask counts that byte.
-			int start = Array.IndexOf(maskValues, "ItemIndex") - (responseCommand[0] == (byte)0x06 ? 0 : 1);
+			int start = Array.IndexOf(maskValues, "ItemIndex") - (responseCommand[0] == 0x06 ? 0 : 1);
 			// Reads from start up to the next Delimiter byte. The text in between must parse as an
 			// Int32.
 			int count = Array.IndexOf(responseCommand, Delimiter, start + 1) - start;
