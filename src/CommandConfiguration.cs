@@ -260,13 +260,12 @@ namespace Belrovik.Sybedor.Communication
         {
             if (DeviceType != "0")
             {
-                XPathNavigator NodeList = TypeConfigurationXml.CreateNavigator();
+                XPathNavigator navigator = TypeConfigurationXml.CreateNavigator();
                 // The path is wrapped in count(), so it must be a node-set expression. An invalid
                 // path throws here, outside the try, and is not redirected to the general file.
-                object NodesCountObj = NodeList.Evaluate("count(" + path + ")");
+                object NodesCountObj = navigator.Evaluate("count(" + path + ")");
                 try
                 {
-                    NodesCountObj.ToString();
                     // XPath count() returns a double, and Convert.ToInt32 rounds it to a whole
                     // number.
                     int NodesCount = Convert.ToInt32(NodesCountObj);
@@ -302,8 +301,8 @@ namespace Belrovik.Sybedor.Communication
         /// </summary>
         public int GetGlobalCount(string path)
         {
-            XPathNavigator NodeList = ConfigurationXml.CreateNavigator();
-            object NodesCountObj = NodeList.Evaluate("count(" + path + ")");
+            XPathNavigator navigator = ConfigurationXml.CreateNavigator();
+            object NodesCountObj = navigator.Evaluate("count(" + path + ")");
             string value = "";
             try
             {

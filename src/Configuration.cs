@@ -74,7 +74,6 @@ namespace Belrovik.Sybedor.Communication
         /// </summary>
         public void Reload()
         {
-            ConfigurationXml = null;
             ConfigurationXml = new XmlDocument();
             LoadConfiguration(ConfigFileName);
         }
@@ -266,8 +265,8 @@ namespace Belrovik.Sybedor.Communication
         /// </summary>
         public int GetCount(string path)
         {
-            XPathNavigator NodeList = ConfigurationXml.CreateNavigator();
-            object NodesCountObj = NodeList.Evaluate("count(" + path + ")");
+            XPathNavigator navigator = ConfigurationXml.CreateNavigator();
+            object NodesCountObj = navigator.Evaluate("count(" + path + ")");
             string value = "";
             try
             {
@@ -318,7 +317,7 @@ namespace Belrovik.Sybedor.Communication
             }
             catch (InvalidCastException ex)
             {
-                throw (new System.ApplicationException("Config: Cannot convert config value " + path + " (" + value + ") to bool. ",ex));;
+                throw (new System.ApplicationException("Config: Cannot convert config value " + path + " (" + value + ") to bool. ",ex));
             }
         }
 

@@ -27,7 +27,7 @@ namespace Belrovik.Sybedor.Communication
 			this.description = description;
 			// The type name is prefixed with "System." so only framework types such as "Int32" or
 			// "String" resolve; an unknown name yields null instead of throwing.
-			this.valueType = System.Type.GetType("System." + valueType, false); ;
+			this.valueType = System.Type.GetType("System." + valueType, false);
 			this.maxLength = maxLength;
 			this.readOnly = readOnly;
 			
