@@ -82,7 +82,7 @@ namespace Belrovik.Sybedor.Communication
             {
                 if (isBon)
                 {
-                    newRawData += ToHex(line);
+                    newRawData += HexToText(line);
                     // A line starting "03" ends a block that began with "13". The next text block
                     // is appended after it.
                     if (line.StartsWith("03"))
@@ -96,7 +96,7 @@ namespace Belrovik.Sybedor.Communication
                 {
                     if (line.StartsWith("13"))
                     {
-                        newRawData += ToHex(line);
+                        newRawData += HexToText(line);
                         isBon = true;
                     }
                     else if (line.StartsWith("14"))
@@ -143,7 +143,7 @@ namespace Belrovik.Sybedor.Communication
         /// </summary>
         /// <param name="data">text data string</param>
         /// <returns>string containing data converted to text</returns>
-        private string ToHex(string data)
+        private string HexToText(string data)
         {
             byte[] bytes = new byte[data.Length / 2];
             for (int i = 0; i < data.Length; i += 2)

@@ -900,19 +900,19 @@ namespace Belrovik.Sybedor.Communication
             }
             UseInteractiveReadTimeout = false;
 
-            List<byte> bytesUTF8 = new List<byte>();
+            List<byte> journalBytes = new List<byte>();
             try
             {
                 for (int i = 0; i < JournalBufferSize; i++)
                 {
                     byte[] bytesInt = ReadResponseInt();
-                    bytesUTF8.Add(bytesInt[0]);
+                    journalBytes.Add(bytesInt[0]);
 
                     // Slot 1 from ReadResponseInt is always zero, so this branch never adds a
                     // byte.
                     if (bytesInt[1] > 0x00)
                     {
-                        bytesUTF8.Add(bytesInt[1]);
+                        journalBytes.Add(bytesInt[1]);
                     }
 
                     if (i == 0)
@@ -935,9 +935,9 @@ namespace Belrovik.Sybedor.Communication
 
             Port.ReadTimeout = ReadTimeout;
 
-            WriteLogFromDevice(bytesUTF8.ToArray());
+            WriteLogFromDevice(journalBytes.ToArray());
 
-            return Command.SybedorEncoding.GetString(bytesUTF8.ToArray());
+            return Command.SybedorEncoding.GetString(journalBytes.ToArray());
         }
 
         /// <summary>
