@@ -40,17 +40,12 @@ namespace Belrovik.Sybedor.Communication.Tests
 		public void JournalThatDoesNotComeFails()
 		{
 			using var register = new StandIn(null);
-			StandIn.Set("Communication/@InteractiveReadTimeout", "300");
-			try
+			StandIn.WithSetting("Communication/@InteractiveReadTimeout", "300", () =>
 			{
 				var error = Assert.Throws<ApplicationException>(() => register.Use(provider => provider.LoadJournal()));
 				Assert.Equal("99", CommandTests.Code(error));
 				Assert.Equal("Device is not ready to load journal.", error.Message);
-			}
-			finally
-			{
-				StandIn.Set("Communication/@InteractiveReadTimeout", "5000");
-			}
+			});
 		}
 
 		[Fact]

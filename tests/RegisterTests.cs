@@ -101,16 +101,11 @@ namespace Belrovik.Sybedor.Communication.Tests
 			using var register = new StandIn(null, "--ecr", "5");
 			string logs = Path.Combine(Environment.CurrentDirectory, "logs");
 			if (Directory.Exists(logs)) Directory.Delete(logs, true);
-			StandIn.Set("Logging/@Enabled", "true");
-			try
+			StandIn.WithSetting("Logging/@Enabled", "true", () =>
 			{
 				var error = Assert.Throws<ApplicationException>(() => register.Use(p => p.ReadItemData("Read0", 1)));
 				Assert.Equal("40", CommandTests.Code(error));
-			}
-			finally
-			{
-				StandIn.Set("Logging/@Enabled", "false");
-			}
+			});
 			string log = File.ReadAllText(Path.Combine(logs, "communication_" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
 			// Initialize for device 01, once for each of the three tries.
 			Assert.Equal(3, Regex.Matches(log, "02 30 31 49 17 03").Count);

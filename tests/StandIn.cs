@@ -82,6 +82,21 @@ namespace Belrovik.Sybedor.Communication.Tests
 			settings.SaveConfirguration();
 		}
 
+		/// <summary>Runs a job with one setting changed, then puts back the value it had.</summary>
+		public static void WithSetting(string path, string value, Action job)
+		{
+			string old = new Configuration(SettingsFile).GetSetting(path);
+			Set(path, value);
+			try
+			{
+				job();
+			}
+			finally
+			{
+				Set(path, old);
+			}
+		}
+
 		public void Dispose()
 		{
 			foreach (Process process in new[] { register, socat }.Where(process => process != null))
